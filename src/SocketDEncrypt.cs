@@ -31,6 +31,34 @@ namespace QPServiceAPI
         private UInt32 deKeySalt;
 
         /// <summary>
+        /// 初始化加密表：固定的置换表、其逆表与异或常量，代替平台自己的值（连接真实服务器须换成平台的值）
+        /// </summary>
+        static SocketDEncrypt()
+        {
+            encryptKey = new Byte[256];
+            encryptTable = new Byte[256];
+            for (int i = 0; i < 256; i++)
+            {
+                //167为奇数，i*167+13 在 0..255 上是一个置换
+                encryptKey[i] = (Byte)(i * 167 + 13);
+                encryptTable[encryptKey[i]] = (Byte)i;
+            }
+            ENCRYPT_CODE = 0x5A3C96E1;
+        }
+
+        /// <summary>
+        /// 构造函数
+        /// </summary>
+        /// <param name="wOperateCode">插入密匙的位置（包头长度）</param>
+        /// <param name="wKeysCount">不加密的前导字节数，也是异或的步长</param>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public SocketDEncrypt(int wOperateCode, ushort wKeysCount)
+        {
+            TCP_HEAD_SIZE = wOperateCode;
+            TCP_INFO_SIZE = wKeysCount;
+        }
+
+        /// <summary>
         /// encrypt for transfer data via tcp.
         /// </summary>
         /// <param name="bytes"></param>
