@@ -101,9 +101,6 @@ namespace QPServiceAPI
             //构造结构体
             byte[] data = StructTobytes(login);
 
-            //连接到端点
-            ClientSocket.Connect(point);
-
             //创建一个40byte大小的内存空间
             byte[] bData = new byte[40];
             // The server sends its 40-byte connection reply (Accept: 24-byte header plus four

@@ -84,6 +84,39 @@ public class SocketAPITests
     }
 
     [Fact]
+    public void LoginSendsRequestAndReturnsServerCode()
+    {
+        var listener = Listen();
+        var api = new SocketAPI("127.0.0.1", Port(listener));
+        var server = System.Threading.Tasks.Task.Run(() =>
+        {
+            using var client = listener.AcceptSocket();
+            using var stream = new NetworkStream(client);
+            byte[] accept = new byte[40];
+            BitConverter.GetBytes(40).CopyTo(accept, 0);
+            stream.Write(accept);
+            byte[] request = new byte[120];
+            stream.ReadExactly(request);
+            byte[] reply = new byte[28];
+            BitConverter.GetBytes(28).CopyTo(reply, 0);
+            BitConverter.GetBytes(7).CopyTo(reply, 24);
+            stream.Write(reply);
+            return (SocketAPI.WebLogin)api.BytesToStruct(request, typeof(SocketAPI.WebLogin));
+        });
+
+        SocketAPI.WebLoginRes result = api.SocketLineLogin("admin", "e10adc3949ba59abbe56e057f20f883e", 2);
+        SocketAPI.WebLogin login = server.Result;
+        api.CloseSocket();
+        listener.Stop();
+
+        Assert.Equal(7, result.uCode);
+        Assert.Equal(new uint[] { 120, 300, 1 }, new[] { login.header.uMessageSize, login.header.uMainID, login.header.uAssistantID });
+        Assert.Equal("admin", login.szLoginName);
+        Assert.Equal("e10adc3949ba59abbe56e057f20f883e", login.szPwdMD5);
+        Assert.Equal(2, login.byUserType);
+    }
+
+    [Fact]
     public void GameControlSendsUserAndValue()
     {
         byte[] fields = Control(api => api.SocketGameControl("admin", "pass", 1001, -5000L, Token), 26, 88);
