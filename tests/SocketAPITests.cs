@@ -84,7 +84,7 @@ public class SocketAPITests
     }
 
     [Fact]
-    public void LoginSendsRequestAndReturnsServerCode()
+    public async System.Threading.Tasks.Task LoginSendsRequestAndReturnsServerCode()
     {
         var listener = Listen();
         var api = new SocketAPI("127.0.0.1", Port(listener));
@@ -105,7 +105,7 @@ public class SocketAPITests
         });
 
         SocketAPI.WebLoginRes result = api.SocketLineLogin("admin", "e10adc3949ba59abbe56e057f20f883e", 2);
-        SocketAPI.WebLogin login = server.Result;
+        SocketAPI.WebLogin login = await server;
         api.CloseSocket();
         listener.Stop();
 
