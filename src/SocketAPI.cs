@@ -105,9 +105,13 @@ namespace QPServiceAPI
             byte[] bData = new byte[40];
             // The server sends its 40-byte connection reply (Accept: 24-byte header plus four
             // uint) before it reads the login request, so this receive must come before the Send.
-            // Receive may return fewer bytes; any unread tail stays zero, because the array is
-            // always 40 long.
-            ClientSocket.Receive(bData, 40, SocketFlags.None);
+            // Receive may return fewer bytes, so it is repeated until 40 bytes arrive; if the server
+            // closes first, the unread tail stays zero, because the array is always 40 long.
+            int received = 0, count;
+            while (received < 40 && (count = ClientSocket.Receive(bData, received, 40 - received, SocketFlags.None)) > 0)
+            {
+                received += count;
+            }
 
             //将byte数组装换为struct结构体
             Accept accpet = new Accept();
@@ -121,7 +125,11 @@ namespace QPServiceAPI
             //创建一个28byte大小的内存空间
             byte[] sData = new byte[28];
             // 28 bytes is WebLoginRes: the 24-byte header plus one int result code.
-            ClientSocket.Receive(sData, 28, SocketFlags.None);
+            received = 0;
+            while (received < 28 && (count = ClientSocket.Receive(sData, received, 28 - received, SocketFlags.None)) > 0)
+            {
+                received += count;
+            }
 
             //将byte数组转换为 webLoginRes 结构体
             WebLoginRes loginRes = new WebLoginRes();

@@ -83,8 +83,24 @@ public class SocketAPITests
         return plain.Skip(4).ToArray();
     }
 
-    [Fact]
-    public async System.Threading.Tasks.Task LoginSendsRequestAndReturnsServerCode()
+    static void Send(Socket client, NetworkStream stream, byte[] data, bool split)
+    {
+        if (!split)
+        {
+            stream.Write(data);
+            return;
+        }
+        client.NoDelay = true;
+        stream.Write(data, 0, 20);
+        System.Threading.Thread.Sleep(200);
+        stream.Write(data, 20, data.Length - 20);
+    }
+
+    // split：服务器把40字节连接应答与28字节登录应答各分两段发送
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async System.Threading.Tasks.Task LoginSendsRequestAndReturnsServerCode(bool split)
     {
         var listener = Listen();
         var api = new SocketAPI("127.0.0.1", Port(listener));
@@ -94,13 +110,13 @@ public class SocketAPITests
             using var stream = new NetworkStream(client);
             byte[] accept = new byte[40];
             BitConverter.GetBytes(40).CopyTo(accept, 0);
-            stream.Write(accept);
+            Send(client, stream, accept, split);
             byte[] request = new byte[120];
             stream.ReadExactly(request);
             byte[] reply = new byte[28];
             BitConverter.GetBytes(28).CopyTo(reply, 0);
             BitConverter.GetBytes(7).CopyTo(reply, 24);
-            stream.Write(reply);
+            Send(client, stream, reply, split);
             return (SocketAPI.WebLogin)api.BytesToStruct(request, typeof(SocketAPI.WebLogin));
         });
 
