@@ -207,7 +207,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] bData = bufferHead.ToByteArray();
             //加密并发送数据
-            DEncrypt4910(bData, 8, 4, true);
+            EncryptAndSend(bData, 8, 4, true);
         }
 
 
@@ -236,7 +236,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] data = buffer.ToByteArray();
             //加密并发送数据
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] data = buffer.ToByteArray();
             //加密并发送数据
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
 
@@ -290,7 +290,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] data = bufferHead.ToByteArray();
             //发送请求
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
         /// <summary>上下分</summary>
@@ -317,7 +317,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] data = bufferHead.ToByteArray();
             //发送请求
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
 
@@ -380,7 +380,7 @@ namespace QPServiceAPI
 
             byte[] data = buffer.ToByteArray();
             //加密并发送数据
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
 
@@ -404,7 +404,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] data = buffer.ToByteArray();
             //发送请求
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
 
@@ -432,7 +432,7 @@ namespace QPServiceAPI
             //构造数据
             byte[] data = buffer.ToByteArray();
             //发送请求
-            DEncrypt4910(data, 8, 4, true);
+            EncryptAndSend(data, 8, 4, true);
         }
 
 
@@ -444,7 +444,7 @@ namespace QPServiceAPI
         /// <param name="wKeysCount">字节操作密匙的倍数</param>
         /// <param name="bIsMask">是否启用混淆</param>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void DEncrypt4910(byte[] data, int wOperateCode, int wKeysCount, bool bIsMask)
+        private void EncryptAndSend(byte[] data, int wOperateCode, int wKeysCount, bool bIsMask)
         {
             // Both branches send the whole buffer in one Send call. Whichever branch runs, the
             // connection is closed afterwards.
