@@ -114,10 +114,9 @@ namespace QPServiceAPI
             }
 
             //将byte数组装换为struct结构体
-            Accept accpet = new Accept();
             // bData always has 40 bytes, so BytesToStruct never returns null here even after a
             // short read.
-            accpet = (Accept)(BytesToStruct(bData, accpet.GetType()));
+            Accept accept = (Accept)BytesToStruct(bData, typeof(Accept));
 
             //发送登录请求
             ClientSocket.Send(data, data.Length, SocketFlags.None);
@@ -132,8 +131,7 @@ namespace QPServiceAPI
             }
 
             //将byte数组转换为 webLoginRes 结构体
-            WebLoginRes loginRes = new WebLoginRes();
-            loginRes = (WebLoginRes)(BytesToStruct(sData, loginRes.GetType()));
+            WebLoginRes loginRes = (WebLoginRes)BytesToStruct(sData, typeof(WebLoginRes));
             return loginRes;
         }
 
