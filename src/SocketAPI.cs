@@ -183,15 +183,15 @@ namespace QPServiceAPI
         {
             //创建默认请求结构体
             NetMessageHead1 head2 = new NetMessageHead1();
-            head2.bDataKind = (byte)119;
-            head2.bCheckCode = (byte)0;
+            head2.bDataKind = 119;
+            head2.bCheckCode = 0;
             // 84 = 8-byte header + 4 (userId) + 8 (controlValue) + 64 token bytes. Under UTF-16
             // that is a 32-character token; other token lengths change the bytes actually sent but
             // not this field.
-            head2.sPacketSize = (short)84;
+            head2.sPacketSize = 84;
             //请求结构类型 设置库存
-            head2.sMainCmdID = (short)300;
-            head2.sSubCmdID = (short)26;
+            head2.sMainCmdID = 300;
+            head2.sSubCmdID = 26;
 
             //封包结构体与用户iD
             ByteBuffer bufferHead = new ByteBuffer();
@@ -217,12 +217,12 @@ namespace QPServiceAPI
         {
             //请求结构类型  设置块级别库存
             NetMessageHead1 head10 = new NetMessageHead1();
-            head10.bDataKind = (byte)119;
-            head10.bCheckCode = (byte)0;
+            head10.bDataKind = 119;
+            head10.bCheckCode = 0;
             // 80 = 8 header + 4 roomId + 4 gameLevel + 64 token bytes.
-            head10.sPacketSize = (short)80;
-            head10.sMainCmdID = (short)300;
-            head10.sSubCmdID = (short)28;
+            head10.sPacketSize = 80;
+            head10.sMainCmdID = 300;
+            head10.sSubCmdID = 28;
 
             //封装请求数据
             ByteBuffer buffer = new ByteBuffer();
@@ -245,12 +245,12 @@ namespace QPServiceAPI
         {
             //请求结构类型  设置房间库存
             NetMessageHead1 head9 = new NetMessageHead1();
-            head9.bDataKind = (byte)119;
-            head9.bCheckCode = (byte)0;
+            head9.bDataKind = 119;
+            head9.bCheckCode = 0;
             // 84 = 8 header + 4 roomId + 8 controlVal + 64 token bytes.
-            head9.sPacketSize = (short)84;
-            head9.sMainCmdID = (short)300;
-            head9.sSubCmdID = (short)29;
+            head9.sPacketSize = 84;
+            head9.sMainCmdID = 300;
+            head9.sSubCmdID = 29;
 
             //封装请求数据
             ByteBuffer buffer = new ByteBuffer();
@@ -272,12 +272,12 @@ namespace QPServiceAPI
         {
             //创建默认请求结构体
             NetMessageHead1 head3 = new NetMessageHead1();
-            head3.bDataKind = (byte)119;
-            head3.bCheckCode = (byte)0;
+            head3.bDataKind = 119;
+            head3.bCheckCode = 0;
             // 76 = 8 header + 4 czUser + 64 token bytes.
-            head3.sPacketSize = (short)76;
-            head3.sMainCmdID = (short)300;
-            head3.sSubCmdID = (short)25;
+            head3.sPacketSize = 76;
+            head3.sMainCmdID = 300;
+            head3.sSubCmdID = 25;
 
             //创建数据域
             ByteBuffer bufferHead = new ByteBuffer();
@@ -297,13 +297,13 @@ namespace QPServiceAPI
         {
             //定义控制请求结构
             NetMessageHead1 head5 = new NetMessageHead1();
-            head5.bDataKind = (byte)119;
-            head5.bCheckCode = (byte)0;
+            head5.bDataKind = 119;
+            head5.bCheckCode = 0;
             // 84 = 8 header + 4 userId + 8 amount + 64 token bytes; the sign of amount is passed
             // through as-is.
-            head5.sPacketSize = (short)84;
-            head5.sMainCmdID = (short)300;
-            head5.sSubCmdID = (short)27;
+            head5.sPacketSize = 84;
+            head5.sMainCmdID = 300;
+            head5.sSubCmdID = 27;
 
             //创建数据域
             ByteBuffer bufferHead = new ByteBuffer();
@@ -349,11 +349,11 @@ namespace QPServiceAPI
             // 256 content + 2 bytes per token char, i.e. 282 + 2*len. A 32-char token gives 346.
             // Convert.ToInt16 throws if this exceeds 32767.
             int packetSize = 262 + token.Length * 2 + 8 + 8 + 4;
-            head.bDataKind = (byte)119;
-            head.bCheckCode = (byte)0;
+            head.bDataKind = 119;
+            head.bCheckCode = 0;
             head.sPacketSize = Convert.ToInt16(packetSize);
-            head.sMainCmdID = (short)300;
-            head.sSubCmdID = (short)30;
+            head.sMainCmdID = 300;
+            head.sSubCmdID = 30;
             // Both values are subtracted without regard to DateTimeKind, so beginTime is measured
             // on the same clock as this unspecified-kind epoch. For example, 1970-01-02 00:00
             // gives 86400.
@@ -387,12 +387,12 @@ namespace QPServiceAPI
         public void SockeCancelSendMarquee(int msgId, string token)
         {
             NetMessageHead1 head = new NetMessageHead1();
-            head.bDataKind = (byte)119;
-            head.bCheckCode = (byte)0;
+            head.bDataKind = 119;
+            head.bCheckCode = 0;
             // 76 = 8 header + 4 msgId + 64 token bytes.
-            head.sPacketSize = (short)76;
-            head.sMainCmdID = (short)300;
-            head.sSubCmdID = (short)32;
+            head.sPacketSize = 76;
+            head.sMainCmdID = 300;
+            head.sSubCmdID = 32;
 
             ByteBuffer buffer = new ByteBuffer();
             buffer.PutByteArray(StructTobytes(head));
@@ -412,12 +412,12 @@ namespace QPServiceAPI
         {
             //定义控制请求结构
             NetMessageHead1 head1 = new NetMessageHead1();
-            head1.bDataKind = (byte)119;
-            head1.bCheckCode = (byte)0;
+            head1.bDataKind = 119;
+            head1.bCheckCode = 0;
             // 84 = 8 header + 4 gameId + 4 roomId + 4 configName + 64 token bytes.
-            head1.sPacketSize = (short)84;
-            head1.sMainCmdID = (short)300;
-            head1.sSubCmdID = (short)31;
+            head1.sPacketSize = 84;
+            head1.sMainCmdID = 300;
+            head1.sSubCmdID = 31;
 
             //创建数据域
             ByteBuffer buffer = new ByteBuffer();
